@@ -149,24 +149,15 @@ short GetAsyncKeyState(int vk)
     int down = 0;
     if (!(d = acquire()))
         return 0;
-    if (vk == 0x01 || vk == 0x02 || vk == 0x04) {
-        Window root, child;
-        int rx, ry, wx, wy;
-        unsigned int mask = 0;
-        unsigned int want = vk == 0x01 ? Button1Mask : vk == 0x02 ? Button3Mask : Button2Mask;
-        XQueryPointer(d, DefaultRootWindow(d), &root, &child, &rx, &ry, &wx, &wy, &mask);
-        down = (mask & want) != 0;
-    } else {
-        KeySym sym = vk_to_keysym(vk);
-        char keys[32];
-        if (sym != NoSymbol) {
-            XQueryKeymap(d, keys);
-            down = key_is_down(d, keys, sym);
-            /* the generic Shift/Control/Alt codes mean either side */
-            if (vk == 0x10) down = down || key_is_down(d, keys, XK_Shift_R);
-            if (vk == 0x11) down = down || key_is_down(d, keys, XK_Control_R);
-            if (vk == 0x12) down = down || key_is_down(d, keys, XK_Alt_R);
-        }
+    KeySym sym = vk_to_keysym(vk);
+    char keys[32];
+    if (sym != NoSymbol) {
+        XQueryKeymap(d, keys);
+        down = key_is_down(d, keys, sym);
+        /* the generic Shift/Control/Alt codes mean either side */
+        if (vk == 0x10) down = down || key_is_down(d, keys, XK_Shift_R);
+        if (vk == 0x11) down = down || key_is_down(d, keys, XK_Control_R);
+        if (vk == 0x12) down = down || key_is_down(d, keys, XK_Alt_R);
     }
     release();
     return down ? (short)0x8000 : 0;
@@ -212,25 +203,9 @@ void mouse_event(unsigned int flags, int dx, int dy, int data, uintptr_t extra)
 {
     Display *d;
     int notches = abs(data) / 120;
-    (void)extra;
-    if (notches < 1)
-        notches = 1;
+    (void)dx; (void)dy; (void)extra;
     if (!(d = acquire()))
         return;
-    if (flags & 0x1) {
-        if (flags & 0x8000) {
-            /* 0..65535 spread over the screen */
-            int w = DisplayWidth(d, DefaultScreen(d));
-            int h = DisplayHeight(d, DefaultScreen(d));
-            int x = (int)(((long long)dx * w + 32768) / 65536);
-            int y = (int)(((long long)dy * h + 32768) / 65536);
-            if (x > w - 1) x = w - 1;
-            if (y > h - 1) y = h - 1;
-            XTestFakeMotionEvent(d, DefaultScreen(d), x, y, CurrentTime);
-        } else {
-            XTestFakeRelativeMotionEvent(d, dx, dy, CurrentTime);
-        }
-    }
     if (flags & 0x02) XTestFakeButtonEvent(d, 1, True, CurrentTime);
     if (flags & 0x04) XTestFakeButtonEvent(d, 1, False, CurrentTime);
     if (flags & 0x08) XTestFakeButtonEvent(d, 3, True, CurrentTime);
@@ -238,7 +213,6 @@ void mouse_event(unsigned int flags, int dx, int dy, int data, uintptr_t extra)
     if (flags & 0x20) XTestFakeButtonEvent(d, 2, True, CurrentTime);
     if (flags & 0x40) XTestFakeButtonEvent(d, 2, False, CurrentTime);
     if (flags & 0x800) click(d, data >= 0 ? 4 : 5, notches);
-    if (flags & 0x1000) click(d, data >= 0 ? 7 : 6, notches);
     XFlush(d);
     release();
 }
