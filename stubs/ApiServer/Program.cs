@@ -85,7 +85,7 @@ void Handle(HttpListenerContext ctx)
             JsonElement json = ReadJson(req);
             string? name = Str(json, "name")?.Trim();
             if (string.IsNullOrEmpty(name)) return (400, new { error = "name is required" });
-            string xml = Str(json, "xml") ?? Str(json, "json") ?? "";
+            string xml = Str(json, "xml") ?? "";
             bool replaced;
             lock (gate)
             {
