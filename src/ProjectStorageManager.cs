@@ -59,6 +59,7 @@ namespace blockly_net_webview2
         private readonly string _baseDir;
         private readonly string _projectsDir;
         private readonly string _favoritesFile;
+        private bool _favoritesUnreadable;
         private readonly object _lock = new object();
 
         /// <summary>
@@ -226,8 +227,10 @@ namespace blockly_net_webview2
         public bool RenameProject(string oldName, string newName)
         {
             if (string.IsNullOrWhiteSpace(oldName) || string.IsNullOrWhiteSpace(newName)) return false;
-            // A case-only change returns true without touching the file or the favourites.
-            if (oldName.Equals(newName, StringComparison.OrdinalIgnoreCase)) return true;
+            if (oldName == newName) return true;
+            // A case-only change names the same file where file names ignore case, so that file is
+            // moved to the new name instead of being refused as an existing target.
+            bool caseOnly = oldName.Equals(newName, StringComparison.OrdinalIgnoreCase);
 
             lock (_lock)
             {
@@ -237,7 +240,7 @@ namespace blockly_net_webview2
                     string newPath = Path.Combine(_projectsDir, SanitizeFileName(newName) + ".json");
 
                     // Refuses to overwrite an existing target.
-                    if (!File.Exists(oldPath) || File.Exists(newPath)) return false;
+                    if (!File.Exists(oldPath) || (File.Exists(newPath) && !caseOnly)) return false;
 
                     // Load old, update name, save to new, delete old
                     var item = LoadProject(oldName);
@@ -256,8 +259,9 @@ namespace blockly_net_webview2
                     string json = JsonSerializer.Serialize(item, _jsonOptions);
                     // The new file is written before the old one is deleted, so a failure in
                     // between leaves two copies rather than none.
+                    if (caseOnly) File.Move(oldPath, newPath);
                     File.WriteAllText(newPath, json);
-                    File.Delete(oldPath);
+                    if (!caseOnly) File.Delete(oldPath);
                     return true;
                 }
                 catch (Exception)
@@ -323,6 +327,7 @@ namespace blockly_net_webview2
             {
                 try
                 {
+                    _favoritesUnreadable = false;
                     if (File.Exists(_favoritesFile))
                     {
                         string json = File.ReadAllText(_favoritesFile);
@@ -330,7 +335,7 @@ namespace blockly_net_webview2
                         if (list != null) return new HashSet<string>(list);
                     }
                 }
-                catch { }
+                catch { _favoritesUnreadable = true; }
                 return new HashSet<string>();
             }
         }
@@ -386,9 +391,12 @@ namespace blockly_net_webview2
 
         /// <summary>
         /// Write failures are ignored, so ToggleFavorite can report a state that was never saved.
+        /// Nothing is written after a failed read, so an unreadable file is not replaced by a set
+        /// that lacks its entries.
         /// </summary>
         private void SaveFavorites(HashSet<string> favorites)
         {
+            if (_favoritesUnreadable) return;
             try
             {
                 string json = JsonSerializer.Serialize(favorites.ToList(), _jsonOptions);
