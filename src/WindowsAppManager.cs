@@ -119,15 +119,17 @@ namespace blockly_net_webview2
                 // a running process.
                 if (!string.IsNullOrEmpty(procName) && !app.PackageOrPath.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase))
                 {
-                    var existingProc = Process.GetProcessesByName(procName).FirstOrDefault(p => p.MainWindowHandle != IntPtr.Zero);
+                    var procs = Process.GetProcessesByName(procName);
+                    var existingProc = procs.FirstOrDefault(p => p.MainWindowHandle != IntPtr.Zero);
                     if (existingProc != null)
                     {
                         // Restore comes before focus so that a minimized window is shown, not just
                         // activated while it stays in the taskbar.
                         ShowWindow(existingProc.MainWindowHandle, SW_RESTORE);
                         SetForegroundWindow(existingProc.MainWindowHandle);
-                        return true;
                     }
+                    foreach (var p in procs) p.Dispose();
+                    if (existingProc != null) return true;
                 }
 
                 Process.Start(new ProcessStartInfo
@@ -190,9 +192,11 @@ namespace blockly_net_webview2
                             if (!string.IsNullOrEmpty(p.MainWindowTitle) && p.MainWindowTitle.Contains(windowTitleSearch, StringComparison.OrdinalIgnoreCase))
                             {
                                 procsToClose.Add(p);
+                                continue;
                             }
                         }
                         catch { }
+                        p.Dispose();
                     }
                 }
 
@@ -223,6 +227,7 @@ namespace blockly_net_webview2
                         }
                     }
                     catch { }
+                    finally { p.Dispose(); }
                 }
                 // This is true when at least one process was closed or killed.
                 return closedAny;
@@ -386,6 +391,7 @@ namespace blockly_net_webview2
                         }
                     }
                     catch { }
+                    finally { p.Dispose(); }
                 }
             }
             catch { }
