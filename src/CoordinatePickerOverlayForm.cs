@@ -170,9 +170,9 @@ namespace blockly_net_webview2
             using (var colorBrush = new SolidBrush(_currentPixelColor))
             using (var font = new Font("Segoe UI", 9.5f, FontStyle.Bold))
             {
-                Rectangle roundRect = new Rectangle(boxX, boxY, boxWidth, boxHeight);
-                g.FillRectangle(boxBrush, roundRect);
-                g.DrawRectangle(borderPen, roundRect);
+                Rectangle boxRect = new Rectangle(boxX, boxY, boxWidth, boxHeight);
+                g.FillRectangle(boxBrush, boxRect);
+                g.DrawRectangle(borderPen, boxRect);
 
                 // 픽셀 색상 렌더링 박스 표시
                 Rectangle swatchRect = new Rectangle(boxX + 12, boxY + 14, 24, 24);
